@@ -340,7 +340,7 @@ namespace MaintenanceLog
             return szRows;
         }
 
-        public async void CallServerFunctionRetry(string szFunction, bool bSend, Func<string, bool> HandleOutput, bool bDecrypt, string SaveName, bool offline )
+        public async void CallServerFunctionRetry(string szFunction, bool bSend, Func<string, bool> HandleOutput, bool bDecrypt = true, string SaveName = null, bool offline = false)
         {
             bool bFail = false;
 

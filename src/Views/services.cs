@@ -2,9 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using MaintenanceLog.DAL;
-using MaintenanceLog.Tables;
-using MaintenanceLog.ExtendedControls;
 
 namespace MaintenanceLog.Views
 {

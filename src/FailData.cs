@@ -1,0 +1,6 @@
+namespace MaintenanceLog
+{
+    public class FailData
+    {
+    }
+}
