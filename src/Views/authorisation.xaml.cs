@@ -24,6 +24,7 @@ namespace MaintenanceLog.Views
 
             NavigationPage.SetHasNavigationBar(this, false);
             NavigationPage.SetHasBackButton(this, false);
+            BrandPage();
 
             DateTime dt_tmp = DateTime.Now;
 

@@ -19,6 +19,7 @@ namespace MaintenanceLog.Views {
             m_dtl = dtl;
             NavigationPage.SetHasNavigationBar(this, false);
             NavigationPage.SetHasBackButton(this, false);
+            BrandPage();
             DateTime dt = DateTime.Now;
             DateOccurred.Date = dt;
             TimeSpan ts = dt - dt.Date;

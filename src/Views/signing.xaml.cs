@@ -18,6 +18,7 @@ namespace MaintenanceLog.Views
             m_dtl = dtl;
             Xamarin.Forms.NavigationPage.SetHasNavigationBar(this, false);
             NavigationPage.SetHasBackButton(this, false);
+            BrandPage();
 
             DateTime d = DateTime.Now;
             DateOccurred.Date = d;
