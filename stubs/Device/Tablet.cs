@@ -74,6 +74,12 @@ public class Tablet
         return screen;
     }
 
+    /// <summary>Runs code on the main thread, as the app's own callbacks run, and waits until it is idle.</summary>
+    public void Run(Action action)
+    {
+        MainLoop.Current.Invoke(action);
+    }
+
     /// <summary>Waits for pending replies, then saves the properties, as the tablet does when the app sleeps.</summary>
     public void Quit()
     {
