@@ -16,7 +16,7 @@ namespace MaintenanceLog.Services
             return Task.FromResult(true);
         }
 
-        public Task<IEnumerable<Item>> GetItemsAsync(bool forceRefresh = false)
+        public Task<IEnumerable<Item>> GetItemsAsync(bool forceRefresh)
         {
             return Task.FromResult<IEnumerable<Item>>(items.ToArray());
         }

@@ -161,7 +161,7 @@ public class Tablet
     static Dictionary<object, string> Names(Page page)
     {
         Dictionary<object, string> names = new Dictionary<object, string>();
-        foreach (FieldInfo field in page.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
+        foreach (FieldInfo field in page.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
         {
             object value = field.GetValue(page);
             if (value is Element && !names.ContainsKey(value))
