@@ -120,6 +120,13 @@ public abstract class AppTest
         return Service.Query(sql + "; select last_insert_rowid()")[0][0];
     }
 
+    /// <summary>Stores a maintenance request as the service holds them; returns its DOC_ID.</summary>
+    protected string Request(string area, string date, string staff, string description, string location = "")
+    {
+        return Insert("insert into template_60132 (SpMaintenanceNameOfService, SpMaintenanceDate, SpMaintenanceReportingStaff, SpMaintenanceDescription, SpMaintenanceLocation) values ('"
+            + area + "', '" + date + "', '" + staff + "', '" + description + "', '" + location + "')");
+    }
+
     /// <summary>Logs in, taps the area and views the request with that ID.</summary>
     protected string View(string area, string id)
     {

@@ -93,10 +93,10 @@ public class JobTests : AppTest
     [Fact]
     public void J06_ServicesListsTheAreasRequestsButNotTheArchivedOnes()
     {
-        string open = Insert("insert into template_60132 (SpMaintenanceDate, SpMaintenanceReportingStaff, SpMaintenanceNameOfService, SpMaintenanceDescription) values ('2026-03-04 09:15', 'Jones, Mary', 'Kitchen', 'J6 open')");
-        string archived = Insert("insert into template_60132 (SpMaintenanceDate, SpMaintenanceReportingStaff, SpMaintenanceNameOfService, SpMaintenanceDescription) values ('2026-03-05 10:00', 'Smith, John', 'Kitchen', 'J6 archived')");
+        string open = Request("Kitchen", "2026-03-04 09:15", "Jones, Mary", "J6 open");
+        string archived = Request("Kitchen", "2026-03-05 10:00", "Smith, John", "J6 archived");
         Insert("insert into template_60137 (SpSigningRefId, SpSigningArchived) values (" + archived + ", 1)");
-        string other = Insert("insert into template_60132 (SpMaintenanceDate, SpMaintenanceReportingStaff, SpMaintenanceNameOfService) values ('2026-03-06 10:00', 'Smith, John', 'Elm Court')");
+        string other = Request("Elm Court", "2026-03-06 10:00", "Smith, John", "J6 other area");
 
         LogIn("Kitchen;;;");
         string services = Do("row cbClients 0");
@@ -175,7 +175,7 @@ public class JobTests : AppTest
     [Fact]
     public void J11_ViewShowsTheRequestLocked()
     {
-        string id = Insert("insert into template_60132 (SpMaintenanceDate, SpMaintenanceReportingStaff, SpMaintenanceNameOfService, SpMaintenanceLocation, SpMaintenanceDescription) values ('2026-05-06 14:30', 'Jones, Mary', 'Willow Lodge', 'Garden', 'J11 broken window')");
+        string id = Request("Willow Lodge", "2026-05-06 14:30", "Jones, Mary", "J11 broken window", "Garden");
 
         string details = View("Willow Lodge", id);
 
@@ -193,7 +193,7 @@ public class JobTests : AppTest
     [Fact]
     public void J12_AuthorisationListsAndStoresAuthorisationsWithTheirEmails()
     {
-        string id = Insert("insert into template_60132 (SpMaintenanceDate, SpMaintenanceReportingStaff, SpMaintenanceNameOfService, SpMaintenanceDescription) values ('2026-05-07 08:00', 'Jones, Mary', 'Oak House', 'J12 request')");
+        string id = Request("Oak House", "2026-05-07 08:00", "Jones, Mary", "J12 request");
         Insert("insert into template_60133 (SpAuthorisationDate, SpAuthorisationStaffName, SpAuthorisationComments, SpAuthorisationRefId) values ('2026-05-07 09:00', 'Khan, Aisha', 'J12 earlier', " + id + ")");
         View("Oak House", id);
 
@@ -209,7 +209,7 @@ public class JobTests : AppTest
     [Fact]
     public void J13_JobSheetStoresCompletesShowsAndClears()
     {
-        string id = Insert("insert into template_60132 (SpMaintenanceDate, SpMaintenanceReportingStaff, SpMaintenanceNameOfService, SpMaintenanceDescription) values ('2026-05-08 08:00', 'Jones, Mary', 'Oak House', 'J13 request')");
+        string id = Request("Oak House", "2026-05-08 08:00", "Jones, Mary", "J13 request");
         Insert("insert into template_60136 (SpJobSheetDate, SpJobSheetStart, SpJobSheetFinish, SpJobSheetStaffName, SpJobSheetWorkCompleted, SpJobSheetRefId) values ('2026-05-08 00:00:00', '2026-05-08 09:00', '2026-05-08 10:30', 'Khan, Aisha', 'J13 earlier', " + id + ")");
         View("Oak House", id);
 
@@ -232,7 +232,7 @@ public class JobTests : AppTest
     [Fact]
     public void J14_ArchivedSigningTakesTheRequestOffTheList()
     {
-        string id = Insert("insert into template_60132 (SpMaintenanceDate, SpMaintenanceReportingStaff, SpMaintenanceNameOfService, SpMaintenanceDescription) values ('2026-05-09 08:00', 'Jones, Mary', 'Willow Lodge', 'J14 request')");
+        string id = Request("Willow Lodge", "2026-05-09 08:00", "Jones, Mary", "J14 request");
         Insert("insert into template_60137 (SpSigningDate, SpSigningStaffName, SpSigningRole, SpSigningRefId) values ('2026-05-09 09:00', 'Khan, Aisha', 'Manager', " + id + ")");
         View("Willow Lodge", id);
 
