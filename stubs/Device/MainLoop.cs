@@ -6,7 +6,7 @@ namespace DeviceStandIn;
 
 class MainLoop : SynchronizationContext
 {
-    public static readonly MainLoop Current = new MainLoop();
+    public static readonly MainLoop Instance = new MainLoop();
 
     readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
     readonly Thread thread;

@@ -9,7 +9,7 @@ namespace DeviceStandIn;
 
 class PlatformServices : IPlatformServices
 {
-    public bool IsInvokeRequired => !MainLoop.Current.IsMainThread;
+    public bool IsInvokeRequired => !MainLoop.Instance.IsMainThread;
 
     public string RuntimePlatform => Xamarin.Forms.Device.Android;
 
@@ -17,7 +17,7 @@ class PlatformServices : IPlatformServices
 
     public void BeginInvokeOnMainThread(Action action)
     {
-        MainLoop.Current.Post(_ => action(), null);
+        MainLoop.Instance.Post(_ => action(), null);
     }
 
     public Assembly[] GetAssemblies()

@@ -23,7 +23,7 @@ public class Tablet
     {
         PropertiesStore.Path = propertiesPath;
         current = this;
-        MainLoop.Current.Invoke(() =>
+        MainLoop.Instance.Invoke(() =>
         {
             if (!installed)
             {
@@ -41,7 +41,7 @@ public class Tablet
             }
             App = new App();
         });
-        MainLoop.Current.Invoke(EnablePages);
+        MainLoop.Instance.Invoke(EnablePages);
     }
 
     /// <summary>The top of the visible tab's navigation stack.</summary>
@@ -62,28 +62,28 @@ public class Tablet
         string[] words = command.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
         if (words.Length > 0 && words[0] != "show")
         {
-            MainLoop.Current.Invoke(() =>
+            MainLoop.Instance.Invoke(() =>
             {
                 MaintenanceLog.Views.home.ip.ActivityOccurred();
                 Touch(words);
             });
-            MainLoop.Current.Invoke(EnablePages);
+            MainLoop.Instance.Invoke(EnablePages);
         }
         string screen = null;
-        MainLoop.Current.Invoke(() => screen = Screen());
+        MainLoop.Instance.Invoke(() => screen = Screen());
         return screen;
     }
 
     /// <summary>Runs code on the main thread, as the app's own callbacks run, and waits until it is idle.</summary>
     public void Run(Action action)
     {
-        MainLoop.Current.Invoke(action);
+        MainLoop.Instance.Invoke(action);
     }
 
     /// <summary>Waits for pending replies, then saves the properties, as the tablet does when the app sleeps.</summary>
     public void Quit()
     {
-        MainLoop.Current.Invoke(() => Application.Current.SavePropertiesAsync());
+        MainLoop.Instance.Invoke(() => Application.Current.SavePropertiesAsync());
     }
 
     /// <summary>Pages in the tabs' navigation stacks can show alerts, as pages on a real screen can.</summary>
