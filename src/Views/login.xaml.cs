@@ -71,10 +71,10 @@ namespace MaintenanceLog.Views
             tbName.Text = App.mp.m_szLastUser;
             tbPassword.Completed += delegate(object sender, EventArgs e)
             {
-                App.mp.CallServerFunctionRetry("GetVersion", false, HandleVer, true, "TGetVersion", m_bOffline);
                 tbName.IsEnabled = false;
                 tbPassword.IsEnabled = false;
                 btnLogin.IsEnabled = false;
+                App.mp.CallServerFunctionRetry("GetVersion", false, HandleVer, true, "TGetVersion", m_bOffline);
             };
         }
         public void BrandPage()
@@ -98,7 +98,7 @@ namespace MaintenanceLog.Views
                 txtPassword = "";
             }
             string p = (string)App.mp.Decrypt(dbPassword);
-            if ((txtPassword.Length > 8) && (txtPassword.Length <= p.Length) && (txtPassword == p.Substring(0, txtPassword.Length)))
+            if ((txtPassword.Length > 8) && (txtPassword == p.TrimEnd('\0')))
             {
                 return (true);
             }
@@ -124,10 +124,10 @@ namespace MaintenanceLog.Views
         }
         void Login_Tapped(object sender, EventArgs e)
         {
-            App.mp.CallServerFunctionRetry("GetVersion", false, HandleVer, true, "TGetVersion", m_bOffline);
             tbName.IsEnabled = false;
             tbPassword.IsEnabled = false;
             btnLogin.IsEnabled = false;
+            App.mp.CallServerFunctionRetry("GetVersion", false, HandleVer, true, "TGetVersion", m_bOffline);
             return;
         }
 
@@ -145,9 +145,13 @@ namespace MaintenanceLog.Views
                         App.m_szServiceVer = szIn;
                         Application.Current.Properties["Ver"] = App.m_szServiceVer;
                         App.mp.CallServerFunctionRetry("W8NFCUsersByName?szName=" + App.Encrypt(tbName.Text), false, HandleReturn, true, "TW8NFCUsersByName", m_bOffline);
+                        return (true);
                     }
                 }
             }
+            tbName.IsEnabled = true;
+            tbPassword.IsEnabled = true;
+            btnLogin.IsEnabled = true;
             return (true);
         }
         public bool HandleFail(FailData fd)
@@ -309,11 +313,11 @@ namespace MaintenanceLog.Views
                                 {
                                     if (Int32Parse(ch[d]) == Int32Parse(sIn))
                                     {
-                                        foreach (XElement xe1 in ((XElement)xe).Descendants())
+                                        foreach (XElement xe1 in ((XElement)xe).Elements())
                                         {
                                             if (xe1.Name == "AREA")
                                             {
-                                                foreach (XElement xe2 in ((XElement)xe1).Descendants())
+                                                foreach (XElement xe2 in ((XElement)xe1).Elements())
                                                 {
                                                     if (xe2.Name == "PERMISSION")
                                                     {

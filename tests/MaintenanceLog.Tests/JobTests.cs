@@ -48,8 +48,10 @@ public class JobTests : AppTest
         string login = Do("tap btnLogin", "type tbName jsmith", "type tbPassword wrong", "tap btnLogin");
         Assert.Contains("Password Authority: Either your username or password has not been recognised - Please check your details are correct and try again [OK]", Tablet.Alerts);
         Assert.DoesNotContain("(disabled)", login);
+        Do("type tbName akhan", "type tbPassword Maintenanc", "tap btnLogin");
+        Assert.IsType<login>(Tablet.Page);
 
-        string main = Do("type tbPassword pass1", "tap btnLogin");
+        string main = Do("type tbName jsmith", "type tbPassword pass1", "tap btnLogin");
         Assert.IsType<main>(Tablet.Page);
         Assert.Contains("row 0: Oak House", main);
         Assert.Contains("row 1: Willow Lodge", main);
@@ -76,7 +78,8 @@ public class JobTests : AppTest
     public void J05_AfterSynchronisingLoginOffLineWorksWithNoServer()
     {
         Start("Areas", "Oak House;;;");
-        Do("tap btnSynchronise");
+        Assert.DoesNotContain("(disabled)", Do("tap btnLoginOffline", "type tbName jsmith", "type tbPassword pass1", "tap btnLogin"));
+        Do("tap btnBack", "tap btnSynchronise");
         SetProp("IPAddress", DeadAddress());
         Restart();
 
