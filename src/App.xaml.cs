@@ -413,6 +413,7 @@ namespace MaintenanceLog
                     // Write the data to the request stream.
                     if (byteArray.Length != 0)
                         dataStream1.Write(byteArray, 0, byteArray.Length);
+                    dataStream1.Dispose();
                 }
                 catch (WebException)
                 {
@@ -475,10 +476,11 @@ namespace MaintenanceLog
                 if (bDecrypt)
                     szResult = Decrypt(szData);
 
-                if (SaveName != null && !offline)
+                if (SaveName != null && !offline && !bFail)
                     Application.Current.Properties[SaveName] = szResult;
 
-                HandleOutput(szResult);
+                if (!bFail)
+                    HandleOutput(szResult);
 
                 if (dataStream != null) dataStream.Dispose();
                 if (reader != null) reader.Dispose();

@@ -116,6 +116,7 @@ namespace MaintenanceLog.Views
 
                 nUpCount = 0;
                 string szFullString = Application.Current.Properties["AddIncident"] as string;
+                Application.Current.Properties["AddIncident"] = "";
 
                 int nCurrent = 0;
                 int nIndex = 0;

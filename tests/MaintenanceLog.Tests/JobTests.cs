@@ -156,6 +156,11 @@ public class JobTests : AppTest
 
         Do("tap btnSendOfflineData");
         Assert.Contains("Upload: There is no data to upload [Close]", Tablet.Alerts);
+
+        SetProp("AddIncident", first + second);
+        Tablet.App.m_szServer = DeadAddress();
+        Do("tap btnSendOfflineData");
+        Assert.Contains(Prop("AddIncident"), new[] { first + second, second + first });
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Reflection;
+using Microsoft.AspNetCore.Builder;
 using MaintenanceLog.Views;
 using Xunit;
 
@@ -78,12 +79,21 @@ public class RuleTests : AppTest
     [Fact]
     public void CallServerFunctionRetryQueuesOnlyAddCallsWhenTheServerFails()
     {
-        App app = Start().App;
+        App app = Start("TSaved", "saved reply").App;
         int replies = 0;
         bool Handle(string reply) => ++replies > 0;
 
         Tablet.Run(() => app.CallServerFunctionRetry("NoSuchFunction", false, Handle));
         Assert.Equal(new[] { "Communications: There has been a communications problem [Close]" }, Tablet.Alerts);
+
+        WebApplication unmarked = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
+        unmarked.MapPost("/{**path}", () => "Service Unavailable");
+        unmarked.StartAsync().Wait();
+        app.m_szServer = new Uri(unmarked.Urls.First()).Authority;
+        Tablet.Run(() => app.CallServerFunctionRetry("GetVersion", false, Handle, true, "TSaved"));
+        unmarked.StopAsync().Wait();
+        Assert.Equal("saved reply", Prop("TSaved"));
+        Assert.Equal(2, Tablet.Alerts.Count);
 
         app.m_szServer = DeadAddress();
         Tablet.Run(() =>
@@ -93,7 +103,7 @@ public class RuleTests : AppTest
         });
         Assert.Equal("AddJobSheet?szSQL=AB:::;;;", Prop("AddIncident"));
         Assert.Single(Tablet.Alerts, a => a.Contains("Data has been saved off-line"));
-        Assert.Equal(2, Tablet.Alerts.Count(a => a == "Communications: There has been a communications problem [Close]"));
+        Assert.Equal(3, Tablet.Alerts.Count(a => a == "Communications: There has been a communications problem [Close]"));
         Assert.Equal(0, replies);
     }
 
