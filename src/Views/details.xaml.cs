@@ -463,7 +463,7 @@ namespace MaintenanceLog.Views
             List<EmailQueue> eql = new List<EmailQueue>();
             bool bShow = false;
 
-            foreach (string[] values in szSettings)
+            foreach (string[] values in szSettings ?? new string[0][])
             {
                 if (values[0].Length == 0)
                 {
@@ -504,6 +504,7 @@ namespace MaintenanceLog.Views
 
             foreach (EmailQueue eq in eql)
             {
+                szMain = "";
                 szMain += "EmailQueueDate" + ":::" + eq.Date.ToString("yyyy-MM-dd HH:mm:ss") + ";;;";
                 szMain += "EmailQueueTo" + ":::" + eq.To + ";;;";
                 szMain += "EmailQueueSubject" + ":::" + eq.Subject + ";;;";

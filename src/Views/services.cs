@@ -153,6 +153,8 @@ namespace MaintenanceLog.Views
         }
         public void AddIncident(string name,int ID,string date)
         {
+            if (cbServices.ItemsSource == null)
+                HandleReturn("");
             ObservableCollection<IncidentDisplay> names = (ObservableCollection<IncidentDisplay>)cbServices.ItemsSource;
             IncidentDisplay dstring = new IncidentDisplay();
             dstring.Staff = name;

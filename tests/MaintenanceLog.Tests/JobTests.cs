@@ -118,7 +118,12 @@ public class JobTests : AppTest
         Assert.Contains("Unable to save: All red fields must be completed [OK]", Tablet.Alerts);
         Assert.IsType<details>(Tablet.Page);
 
-        string services = Do("type tbDescription J7 boiler noise", "pick cbLocation 1", "tap btnSave");
+        Do("type tbDescription J7 boiler noise", "pick cbLocation 1");
+        string queued = null;
+        Tablet.Run(() => queued = ((details)Tablet.Page).SendMaintenanceEmails("", "", "Maintenance Request"));
+        string[] sent = queued.Split(":::60119szSQL=").Skip(1).Select(GPSService.Service.Decrypt).ToArray();
+        Assert.Equal(new[] { 1, 1 }, sent.Select(e => e.Split("EmailQueueTo:::").Length - 1));
+        string services = Do("tap btnSave");
 
         string[] request = Service.Query("select DOC_ID, SpMaintenanceReportingStaff, SpMaintenanceNameOfService, SpMaintenanceLocation from template_60132 where SpMaintenanceDescription='J7 boiler noise'").Single();
         Assert.Equal(new[] { "Smith, John", "Oak House", "Boiler Room" }, request.Skip(1));
@@ -126,6 +131,17 @@ public class JobTests : AppTest
         Assert.Equal(new[] { new[] { "estates@example.com", "Maintenance Request" }, new[] { "manager@example.com", "Maintenance Request" } }, emails);
         Assert.IsType<services>(Tablet.Page);
         Assert.Contains("| " + request[0] + " | Smith, John", services);
+
+        Service.Query("alter table template_60029 rename to settings_away");
+        try
+        {
+            Do("tap btnAdd", "type tbDescription J7 no settings", "tap btnSave");
+        }
+        finally
+        {
+            Service.Query("alter table settings_away rename to template_60029");
+        }
+        Assert.Single(Service.Query("select DOC_ID from template_60132 where SpMaintenanceDescription='J7 no settings'"));
     }
 
     [Fact]
@@ -178,6 +194,14 @@ public class JobTests : AppTest
         Do("tap btnAdd");
         Assert.Contains("Communications: There has been a communications problem [Close]", Tablet.Alerts);
         Assert.DoesNotContain("GetSQLData", Prop("AddIncident"));
+
+        string queued = Prop("AddIncident");
+        Do("tap btnCancel", "tap btnBack", "row cbClients 0");
+        Tablet.App.m_szServer = Service.Address;
+        string services = Do("tap btnAdd", "type tbDescription J10 list down", "tap btnSave");
+        string id = Service.Query("select DOC_ID from template_60132 where SpMaintenanceDescription='J10 list down'").Single()[0];
+        Assert.Contains("| " + id + " | Smith, John", services);
+        Assert.Equal(queued, Prop("AddIncident"));
     }
 
     [Fact]
