@@ -77,7 +77,7 @@ public class RuleTests : AppTest
     }
 
     [Fact]
-    public void CallServerFunctionRetryQueuesOnlyAddCallsWhenTheServerFails()
+    public async Task CallServerFunctionRetryQueuesOnlyAddCallsWhenTheServerFails()
     {
         App app = Start("TSaved", "saved reply").App;
         int replies = 0;
@@ -88,10 +88,10 @@ public class RuleTests : AppTest
 
         WebApplication unmarked = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
         unmarked.MapPost("/{**path}", () => "Service Unavailable");
-        unmarked.StartAsync().Wait();
+        await unmarked.StartAsync();
         app.m_szServer = new Uri(unmarked.Urls.First()).Authority;
         Tablet.Run(() => app.CallServerFunctionRetry("GetVersion", false, Handle, true, "TSaved"));
-        unmarked.StopAsync().Wait();
+        await unmarked.StopAsync();
         Assert.Equal("saved reply", Prop("TSaved"));
         Assert.Equal(2, Tablet.Alerts.Count);
 
