@@ -26,24 +26,24 @@ namespace MaintenanceLog.Views
             NavigationPage.SetHasBackButton(this, false);
             BrandPage();
 
-            DateTime dt_tmp = DateTime.Now;
+            DateTime dt = DateTime.Now;
 
-            DateOccurred.Date = dt_tmp;
-            TimeSpan time_tmp = (TimeSpan)(dt_tmp - dt_tmp.Date);
-            TimeOccurred.Time = time_tmp;
-
-
-            string ap_tmp = "select SpAuthorisationDate, SpAuthorisationStaffName, SpAuthorisationRole, SpAuthorisationComments from template_60133 where SpAuthorisationRefId=" + nID.ToString() + " order by DOC_ID ";
-            App.mp.CallServerFunctionRetry("GetSQLData?TID=60133&szSQL=" + App.Encrypt(ap_tmp), false, HandleReturn, true, null, false);
+            DateOccurred.Date = dt;
+            TimeSpan ts = dt - dt.Date;
+            TimeOccurred.Time = ts;
 
 
+            string szSQL = "select SpAuthorisationDate, SpAuthorisationStaffName, SpAuthorisationRole, SpAuthorisationComments from template_60133 where SpAuthorisationRefId=" + nID.ToString() + " order by DOC_ID ";
+            App.mp.CallServerFunctionRetry("GetSQLData?TID=60133&szSQL=" + App.Encrypt(szSQL), false, HandleReturn, true, null, false);
 
-            string ap_tmp1006 = "select DOC_ID, CARERSSurname, CARERSFirstName from template_1006 where CARERSFormerResident=0 and DOC_ID>0 order by CARERSSurname, CARERSFirstName ";
-            App.mp.CallServerFunctionRetry("GetSQLData?TID=1006&szSQL=" + App.Encrypt(ap_tmp1006), false, HandleReturn1006, true, null, false);
 
 
-            string ap_tmp60134 = "select DOC_ID, SpRoleDescription from template_60134 order by SpRoleDescription ";
-            App.mp.CallServerFunctionRetry("GetSQLData?TID=60134&szSQL=" + App.Encrypt(ap_tmp60134), false, HandleReturn60134, true, null, false);
+            string szSQL1006 = "select DOC_ID, CARERSSurname, CARERSFirstName from template_1006 where CARERSFormerResident=0 and DOC_ID>0 order by CARERSSurname, CARERSFirstName ";
+            App.mp.CallServerFunctionRetry("GetSQLData?TID=1006&szSQL=" + App.Encrypt(szSQL1006), false, HandleReturn1006, true, null, false);
+
+
+            string szSQL60134 = "select DOC_ID, SpRoleDescription from template_60134 order by SpRoleDescription ";
+            App.mp.CallServerFunctionRetry("GetSQLData?TID=60134&szSQL=" + App.Encrypt(szSQL60134), false, HandleReturn60134, true, null, false);
 
 
 
@@ -67,44 +67,44 @@ namespace MaintenanceLog.Views
         {
 
 
-            string szFields_tmp = "";
+            string szFields = "";
 
-            szFields_tmp = szFields_tmp + "SpAuthorisationDate:::" + DateOccurred.Date.ToString("yyyy-MM-dd ") + TimeOccurred.Time.ToString("hh\\:mm") + ";;;";
+            szFields = szFields + "SpAuthorisationDate:::" + DateOccurred.Date.ToString("yyyy-MM-dd ") + TimeOccurred.Time.ToString("hh\\:mm") + ";;;";
            
-            string szName_tmp = " ";
+            string szName = " ";
             if (cbName.SelectedIndex > -1)
             {
-                szName_tmp = (string)cbName.Items[cbName.SelectedIndex];
+                szName = cbName.Items[cbName.SelectedIndex];
             }
             
 
-            szFields_tmp = szFields_tmp + "SpAuthorisationStaffName:::" + szName_tmp + ";;;";
+            szFields = szFields + "SpAuthorisationStaffName:::" + szName + ";;;";
 
             if (cbRole.SelectedIndex > -1)
             {
-                szFields_tmp = szFields_tmp + "SpAuthorisationRole:::" + (string)cbRole.Items[cbRole.SelectedIndex] + ";;;";
+                szFields = szFields + "SpAuthorisationRole:::" + cbRole.Items[cbRole.SelectedIndex] + ";;;";
             }
             else
             {
-                szFields_tmp = szFields_tmp + "SpAuthorisationRole::: ;;;";
+                szFields = szFields + "SpAuthorisationRole::: ;;;";
             }
-            szFields_tmp = szFields_tmp + "SpAuthorisationComments:::" + tbComments.Text + ";;;";
-            szFields_tmp = szFields_tmp + "SpAuthorisationRefId:::" + m_nID.ToString() + ";;;";
+            szFields = szFields + "SpAuthorisationComments:::" + tbComments.Text + ";;;";
+            szFields = szFields + "SpAuthorisationRefId:::" + m_nID.ToString() + ";;;";
 
 
-            string szFunction_tmp = "";
+            string szFunction = "";
 
-            szFunction_tmp = szFunction_tmp + "AddAuthorisation?szSQL=" + App.Encrypt(szFields_tmp);
+            szFunction = szFunction + "AddAuthorisation?szSQL=" + App.Encrypt(szFields);
 
-            string szComments_tmp = "Name: " + szName_tmp + "<br/>";
-            szComments_tmp = szComments_tmp + "Date: " + DateOccurred.Date.ToString("dd/MM/yyyy ") + TimeOccurred.Time.ToString("hh\\:mm") + "<br/>";
-            szComments_tmp = szComments_tmp + "Comments: " + tbComments.Text + "<br/><br/>";
+            string szComments = "Name: " + szName + "<br/>";
+            szComments = szComments + "Date: " + DateOccurred.Date.ToString("dd/MM/yyyy ") + TimeOccurred.Time.ToString("hh\\:mm") + "<br/>";
+            szComments = szComments + "Comments: " + tbComments.Text + "<br/><br/>";
 
             m_dtl.GetValues();
-            szFunction_tmp = szFunction_tmp + m_dtl.SendMaintenanceEmails(szComments_tmp, "An authorisation comment has been added to the below maintenance request.<br/><br/>", "Maintenance Request - Authorisation") + ":::;;;";
+            szFunction = szFunction + m_dtl.SendMaintenanceEmails(szComments, "An authorisation comment has been added to the below maintenance request.<br/><br/>", "Maintenance Request - Authorisation") + ":::;;;";
 
 
-            App.mp.CallServerFunctionRetry(szFunction_tmp, false, HandleSave60133, false, null, false);
+            App.mp.CallServerFunctionRetry(szFunction, false, HandleSave60133, false, null, false);
 
 
         }
@@ -121,31 +121,31 @@ namespace MaintenanceLog.Views
         {
             if (szIn != null)
             {
-                string[][] myTables_tmp = App.mp.getReturnedRows(szIn);
+                string[][] szArray = App.mp.getReturnedRows(szIn);
 
 
                 // Complete cbFollow
-                List<AreaDisplay> areaList_tmp = new List<AreaDisplay>();
-                DataTemplate cell_tmp = new DataTemplate(typeof(CustomCell));
+                List<AuthorisationDisplay> authorisations = new List<AuthorisationDisplay>();
+                DataTemplate cellTemplate = new DataTemplate(typeof(CustomCell));
 
 
 
-                if (myTables_tmp != null)
+                if (szArray != null)
                 {
-                    for (int n_tmp = 0; n_tmp < myTables_tmp.Length; n_tmp++)
+                    for (int i = 0; i < szArray.Length; i++)
                     {
-                        AreaDisplay area_tmp = new AreaDisplay();
+                        AuthorisationDisplay display = new AuthorisationDisplay();
 
-                        area_tmp.Date = myTables_tmp[n_tmp][0];
-                        area_tmp.Name = myTables_tmp[n_tmp][1];
-                        area_tmp.Role = myTables_tmp[n_tmp][2];
-                        area_tmp.Comments = myTables_tmp[n_tmp][3];
+                        display.Date = szArray[i][0];
+                        display.Name = szArray[i][1];
+                        display.Role = szArray[i][2];
+                        display.Comments = szArray[i][3];
 
 
-                        areaList_tmp.Add(area_tmp);
+                        authorisations.Add(display);
                     }
-                    cbFollow.ItemsSource = areaList_tmp;
-                    cbFollow.ItemTemplate = cell_tmp;
+                    cbFollow.ItemsSource = authorisations;
+                    cbFollow.ItemTemplate = cellTemplate;
                 }
             }
 
@@ -157,21 +157,21 @@ namespace MaintenanceLog.Views
         public bool HandleReturn1006(string szIn)
         {
 
-            string[][] myTables_tmp = App.mp.getReturnedRows(szIn);
+            string[][] szArray = App.mp.getReturnedRows(szIn);
 
-            foreach (string[] sRows_tmp in myTables_tmp)
+            foreach (string[] szRow in szArray)
             {
-                string k = sRows_tmp[1] + ", " + sRows_tmp[2];
+                string szName = szRow[1] + ", " + szRow[2];
 
-                cbName.Items.Add(k);
-                if (App.mp.szLogID == sRows_tmp[0])
+                cbName.Items.Add(szName);
+                if (App.mp.szLogID == szRow[0])
                 {
-                    cbName.SelectedItem = k;
+                    cbName.SelectedItem = szName;
                     cbName.IsEnabled = false;
                 }
             }
 
-            if ((myTables_tmp.Length >= 1) && (cbName.SelectedIndex == -1))
+            if ((szArray.Length >= 1) && (cbName.SelectedIndex == -1))
             {
                 cbName.SelectedIndex = 0;
                 cbName.IsEnabled = true;
@@ -184,16 +184,16 @@ namespace MaintenanceLog.Views
         public bool HandleReturn60134(string szIn)
         {
 
-            string[][] myTables_tmp = App.mp.getReturnedRows(szIn);
+            string[][] szArray = App.mp.getReturnedRows(szIn);
 
-            foreach (string[] sRows_tmp in myTables_tmp)
+            foreach (string[] szRow in szArray)
             {
-                string k = sRows_tmp[1];
+                string szRole = szRow[1];
 
-                cbRole.Items.Add(k);
+                cbRole.Items.Add(szRole);
             }
 
-            if ((myTables_tmp.Length >= 1))
+            if ((szArray.Length >= 1))
             {
                 cbRole.SelectedIndex = 0;
             }
@@ -205,7 +205,7 @@ namespace MaintenanceLog.Views
 
         class CustomCell : ViewCell
         {
-            Label dateText, nameText, gradeText, adviceText;
+            Label dateText, nameText, roleText, commentsText;
 
             public CustomCell()
             {
@@ -222,18 +222,18 @@ namespace MaintenanceLog.Views
                 nameText.SetBinding(Label.TextProperty, "Name");
 
 
-                gradeText = new Label();
-                gradeText.VerticalTextAlignment = TextAlignment.Center;
-                gradeText.HorizontalTextAlignment = TextAlignment.Center;
+                roleText = new Label();
+                roleText.VerticalTextAlignment = TextAlignment.Center;
+                roleText.HorizontalTextAlignment = TextAlignment.Center;
 
-                gradeText.SetBinding(Label.TextProperty, "Role");
+                roleText.SetBinding(Label.TextProperty, "Role");
 
 
-                adviceText = new Label();
-                adviceText.VerticalTextAlignment = TextAlignment.Center;
-                adviceText.HorizontalTextAlignment = TextAlignment.Center;
+                commentsText = new Label();
+                commentsText.VerticalTextAlignment = TextAlignment.Center;
+                commentsText.HorizontalTextAlignment = TextAlignment.Center;
 
-                adviceText.SetBinding(Label.TextProperty, "Comments");
+                commentsText.SetBinding(Label.TextProperty, "Comments");
 
                 Grid gridLayout = new Grid();
 
@@ -246,8 +246,8 @@ namespace MaintenanceLog.Views
 
                 gridLayout.Children.Add(dateText, 0, 0);
                 gridLayout.Children.Add(nameText, 1, 0);
-                gridLayout.Children.Add(gradeText, 2, 0);
-                gridLayout.Children.Add(adviceText, 3, 0);
+                gridLayout.Children.Add(roleText, 2, 0);
+                gridLayout.Children.Add(commentsText, 3, 0);
 
 
                 View = gridLayout;
@@ -255,7 +255,7 @@ namespace MaintenanceLog.Views
             }
         }
 
-        class AreaDisplay
+        class AuthorisationDisplay
         {
             public string Date { set; get; }
             public string Name { set; get; }
