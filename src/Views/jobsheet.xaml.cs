@@ -1,12 +1,13 @@
 using System;
 using System.Collections.Generic;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 
 namespace MaintenanceLog.Views {
 	
 	
-	[global::Xamarin.Forms.Xaml.XamlCompilationAttribute(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
-	public partial class jobsheet : global::Xamarin.Forms.ContentPage {
+	[XamlCompilation(XamlCompilationOptions.Compile)]
+	public partial class jobsheet : ContentPage {
 
         details m_dtl;
         string[][] szEmployeeDetails;
@@ -34,9 +35,9 @@ namespace MaintenanceLog.Views {
 
         public void BrandPage()
         {
-            btnClear.BackgroundColor = Xamarin.Forms.Color.FromHex(App.mp.m_szColour);
-            btnSave.BackgroundColor = Xamarin.Forms.Color.FromHex(App.mp.m_szColour);
-            btnCancel.BackgroundColor = Xamarin.Forms.Color.FromHex(App.mp.m_szColour);
+            btnClear.BackgroundColor = Color.FromHex(App.mp.m_szColour);
+            btnSave.BackgroundColor = Color.FromHex(App.mp.m_szColour);
+            btnCancel.BackgroundColor = Color.FromHex(App.mp.m_szColour);
         }
 
         void Clear_Tapped(object sender, EventArgs e)
@@ -88,12 +89,12 @@ namespace MaintenanceLog.Views {
             szSave += "SpJobSheetWorkCompleted:::" + tbCompleted.Text + ";;;";
             szSave += "SpJobSheetActionStillRequired:::" + tbAction.Text + ";;;";
             szSave += "SpJobSheetAdditionalConcerns:::" + tbAdditional.Text + ";;;";
-            string szJS = "0";
+            string szComplete = "0";
             if (swJobComplete.IsToggled)
             {
-                szJS = "1";
+                szComplete = "1";
             }
-            szSave += "SpJobSheetComplete:::" + szJS + ";;;";
+            szSave += "SpJobSheetComplete:::" + szComplete + ";;;";
             szSave += "SpJobSheetRefId:::" + m_nID.ToString() + ";;;";
             string szAPI = "";
             szAPI += "AddJobSheet?szSQL=" + App.Encrypt(szSave);
@@ -101,8 +102,7 @@ namespace MaintenanceLog.Views {
             m_dtl.GetValues();
             if (swJobComplete.IsToggled)
             {
-                string szMessage = "";
-                szAPI += m_dtl.SendMaintenanceEmails(szMessage, "This maintenance request has been marked as complete.<br/><br/>", "Maintenance Request - Completion") + ":::;;;";
+                szAPI += m_dtl.SendMaintenanceEmails("", "This maintenance request has been marked as complete.<br/><br/>", "Maintenance Request - Completion") + ":::;;;";
             }
             else
             {
@@ -123,14 +123,14 @@ namespace MaintenanceLog.Views {
             {
                 // update items
                 var aszReturn = App.mp.getReturnedRows(szIn);
-                List<AreaDisplay> itemd = new List<AreaDisplay>();
+                List<JobSheetDisplay> jobSheets = new List<JobSheetDisplay>();
                 DataTemplate template = new DataTemplate(typeof(CustomCell));
 
                 if (aszReturn != null)
                 {
                     for (int i = 0; i < aszReturn.Length; i++)
                     {
-                        AreaDisplay ad = new AreaDisplay();
+                        JobSheetDisplay ad = new JobSheetDisplay();
                         ad.Date = aszReturn[i][0];
                         ad.Start = aszReturn[i][1];
                         ad.End = aszReturn[i][2];
@@ -154,9 +154,9 @@ namespace MaintenanceLog.Views {
                         {
                             ad.Archived = "No";
                         }
-                        itemd.Add(ad);
+                        jobSheets.Add(ad);
                     }
-                    cbFollow.ItemsSource = itemd;
+                    cbFollow.ItemsSource = jobSheets;
                     cbFollow.ItemTemplate = template;
                 }
             }
@@ -194,7 +194,7 @@ namespace MaintenanceLog.Views {
             return true;
         }
 
-        private class CustomCell : Xamarin.Forms.ViewCell
+        private class CustomCell : ViewCell
         {
             Label dateText;
             Label nameText;
@@ -230,7 +230,7 @@ namespace MaintenanceLog.Views {
         private void cbJobSheet_SelectionChanged(object sender, EventArgs e)
         {
             ItemTappedEventArgs te = (ItemTappedEventArgs)e;
-            AreaDisplay ad = (AreaDisplay)te.Item;
+            JobSheetDisplay ad = (JobSheetDisplay)te.Item;
             try
             {
                 DateOccurred.Date = DateTime.Parse(ad.Date);
@@ -239,7 +239,6 @@ namespace MaintenanceLog.Views {
             }
             catch
             {
-                ;
             }
 
             int nCount = 0;
@@ -265,7 +264,7 @@ namespace MaintenanceLog.Views {
             btnSave.IsEnabled = false;
         }
 
-        private class AreaDisplay
+        private class JobSheetDisplay
         {
             public string Date { get; set; }
             public string Start { get; set; }
@@ -276,8 +275,6 @@ namespace MaintenanceLog.Views {
             public string Additional { get; set; }
             public string Complete { get; set; }
             public string Archived { get; set; }
-
-            public AreaDisplay() { }
         }
     }
 }

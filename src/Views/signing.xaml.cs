@@ -16,7 +16,7 @@ namespace MaintenanceLog.Views
 			InitializeComponent ();
             m_nID = nID;
             m_dtl = dtl;
-            Xamarin.Forms.NavigationPage.SetHasNavigationBar(this, false);
+            NavigationPage.SetHasNavigationBar(this, false);
             NavigationPage.SetHasBackButton(this, false);
             BrandPage();
 
@@ -90,20 +90,20 @@ namespace MaintenanceLog.Views
             if (szIn != null)
             {
                 string[][] szArray = App.mp.getReturnedRows(szIn);
-                var reports = new List<AreaDisplay>();
+                var signings = new List<SigningDisplay>();
                 DataTemplate cellTemplate = new DataTemplate(typeof(CustomCell));
                 if (szArray != null)
                 {
                     for (int i = 0; i < szArray.Length; i++)
                     {
-                        var x = new AreaDisplay();
-                        x.Date = szArray[i][0];
-                        x.Name = szArray[i][1];
-                        x.Role = szArray[i][2];
-                        reports.Add(x);
+                        var display = new SigningDisplay();
+                        display.Date = szArray[i][0];
+                        display.Name = szArray[i][1];
+                        display.Role = szArray[i][2];
+                        signings.Add(display);
                     }
 
-                    cbFollow.ItemsSource = reports;
+                    cbFollow.ItemsSource = signings;
                     cbFollow.ItemTemplate = cellTemplate;
                 }
             }
@@ -137,8 +137,8 @@ namespace MaintenanceLog.Views
             string[][] szArray = App.mp.getReturnedRows(szIn);
             foreach (string[] szTemp in szArray)
             {
-                string szStaff = szTemp[1];
-                cbRole.Items.Add(szStaff);
+                string szRole = szTemp[1];
+                cbRole.Items.Add(szRole);
             }
 
             if (szArray.Length > 0)
@@ -152,7 +152,7 @@ namespace MaintenanceLog.Views
         {
             private Label dateText;
             private Label nameText;
-            private Label gradeText;
+            private Label roleText;
 
             public CustomCell()
             {
@@ -166,10 +166,10 @@ namespace MaintenanceLog.Views
                 nameText.HorizontalTextAlignment = TextAlignment.Center;
                 nameText.SetBinding(Label.TextProperty, "Name");
 
-                gradeText = new Label();
-                gradeText.VerticalTextAlignment = TextAlignment.Center;
-                gradeText.HorizontalTextAlignment = TextAlignment.Center;
-                gradeText.SetBinding(Label.TextProperty, "Role");
+                roleText = new Label();
+                roleText.VerticalTextAlignment = TextAlignment.Center;
+                roleText.HorizontalTextAlignment = TextAlignment.Center;
+                roleText.SetBinding(Label.TextProperty, "Role");
 
                 // We define a grid to display a signing record on a ListView
                 var rowGrid = new Grid();
@@ -182,13 +182,13 @@ namespace MaintenanceLog.Views
                 // Place our label in a grid
                 rowGrid.Children.Add(dateText, 0, 0);
                 rowGrid.Children.Add(nameText, 1, 0);
-                rowGrid.Children.Add(gradeText, 2, 0);
+                rowGrid.Children.Add(roleText, 2, 0);
 
                 base.View = rowGrid;
             }
         }
 
-        private class AreaDisplay
+        private class SigningDisplay
         {
             public string Date { get; set; }
             public string Name { get; set; }
