@@ -61,9 +61,9 @@ namespace MaintenanceLog.Views
         {
             // Entry text stays null until something is typed, so it is mapped to an empty string
             // to keep the comparison a plain string match.
-            string m_szPIN = tbPIN.Text == null ? "" : tbPIN.Text;
+            string szPIN = tbPIN.Text == null ? "" : tbPIN.Text;
 
-            if (App.mp.m_szPIN == m_szPIN)
+            if (App.mp.m_szPIN == szPIN)
                 await Navigation.PushAsync(new settings());
             else
             {

@@ -46,7 +46,7 @@ namespace MaintenanceLog.Views
         class CustomCell : ViewCell
         {
             Label areaText;
-            Switch selectedText;
+            Switch selectedSwitch;
             public CustomCell()
             {
 
@@ -54,9 +54,9 @@ namespace MaintenanceLog.Views
                 areaText.SetBinding(Label.TextProperty, "Name");
 
 
-                selectedText = new Switch();
-                selectedText.Toggled += cbAreas_SelectionChanged;
-                selectedText.SetBinding(Switch.IsToggledProperty, "Selected");
+                selectedSwitch = new Switch();
+                selectedSwitch.Toggled += cbAreas_SelectionChanged;
+                selectedSwitch.SetBinding(Switch.IsToggledProperty, "Selected");
 
 
 
@@ -66,7 +66,7 @@ namespace MaintenanceLog.Views
                 grid.ColumnDefinitions.Add(new ColumnDefinition());
 
 
-                grid.Children.Add(selectedText, 1, 0);
+                grid.Children.Add(selectedSwitch, 1, 0);
                 grid.Children.Add(areaText, 0, 0);
 
                 View = grid;
@@ -83,9 +83,9 @@ namespace MaintenanceLog.Views
                 ToggledEventArgs args = (ToggledEventArgs)e;
 
                 bool isOn = args.Value;
-                // True means "not yet in the list"; a switched-on area is added only then, so
-                // names never duplicate.
-                bool foundIt = true;
+                // A switched-on area is added only when it is not yet in the list, so names never
+                // duplicate.
+                bool bNotInList = true;
                 for (int i = 0; i < App.mp.selectedAreas.Count; i++)
                 {
                     string szTest = App.mp.selectedAreas[i];
@@ -95,11 +95,11 @@ namespace MaintenanceLog.Views
                         {
                             App.mp.selectedAreas.RemoveAt(i);
                         }
-                        foundIt = false;
+                        bNotInList = false;
                         break;
                     }
                 }
-                if (foundIt && isOn)
+                if (bNotInList && isOn)
                 {
                     App.mp.selectedAreas.Add(areaText.Text);
                 }
@@ -107,16 +107,16 @@ namespace MaintenanceLog.Views
                 // shifted into the removed slot.
                 for (int i = 0; i < App.mp.selectedAreas.Count; i++)
                 {
-                    bool szFound = false;
+                    bool bFound = false;
                     for (int j = 0; j < ar.szAreaRows.Length; j++)
                     {
                         if (App.mp.selectedAreas[i] == ar.szAreaRows[j][0])
                         {
-                            szFound = true;
+                            bFound = true;
                             break;
                         }
                     }
-                    if (!szFound)
+                    if (!bFound)
                     {
                         App.mp.selectedAreas.RemoveAt(i);
                         i--;

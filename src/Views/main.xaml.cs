@@ -38,25 +38,25 @@ namespace MaintenanceLog.Views
             // Once we have the name and colour we need to apply it
             BrandPage();
 
-            List<ClientDisplay> szDisplay = new List<ClientDisplay>();
+            List<ClientDisplay> clients = new List<ClientDisplay>();
             DataTemplate template = new DataTemplate(typeof(CustomCell));
 
             // IDs follow the order of selectedAreas, starting at 0; three areas give IDs 0, 1 and
             // 2.
             int tag = 0;
-            foreach(string clientDisplay in App.mp.selectedAreas)
+            foreach(string szArea in App.mp.selectedAreas)
             {
                 ClientDisplay client = new ClientDisplay();
-                client.Name = clientDisplay;
+                client.Name = szArea;
                 client.ID = tag;
                 tag = tag + 1;
-                szDisplay.Add(client);
+                clients.Add(client);
                 
             }
             
 
             // The cell template binds only "Name", so ID is never shown.
-            cbClients.ItemsSource = szDisplay;
+            cbClients.ItemsSource = clients;
             cbClients.ItemTemplate = template;
 
         }
@@ -71,17 +71,17 @@ namespace MaintenanceLog.Views
         {
             public CustomCell()
             {
-                var button = new Label {
+                var label = new Label {
                                           VerticalTextAlignment = TextAlignment.Center,
                                           HorizontalTextAlignment = TextAlignment.Center,
                                       };
-                button.SetBinding(Label.TextProperty, "Name");
+                label.SetBinding(Label.TextProperty, "Name");
 
 
                 var cellWrapper = new Grid();
                 cellWrapper.RowDefinitions.Add(new RowDefinition());
                 cellWrapper.ColumnDefinitions.Add(new ColumnDefinition());
-                cellWrapper.Children.Add(button, 0, 0);
+                cellWrapper.Children.Add(label, 0, 0);
 
                 View = cellWrapper;
 

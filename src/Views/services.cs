@@ -60,13 +60,13 @@ namespace MaintenanceLog.Views
                 staff.SetBinding(Label.TextProperty, "Staff");
 
 
-                staff.VerticalTextAlignment = staff.VerticalTextAlignment = TextAlignment.Center; ;
-                id.VerticalTextAlignment = id.VerticalTextAlignment = TextAlignment.Center;
-                date.VerticalTextAlignment = date.VerticalTextAlignment = TextAlignment.Center;
+                staff.VerticalTextAlignment = TextAlignment.Center;
+                id.VerticalTextAlignment = TextAlignment.Center;
+                date.VerticalTextAlignment = TextAlignment.Center;
 
-                staff.HorizontalTextAlignment = staff.HorizontalTextAlignment = TextAlignment.Start;
-                id.HorizontalTextAlignment = id.HorizontalTextAlignment = TextAlignment.Center;
-                date.HorizontalTextAlignment = date.HorizontalTextAlignment = TextAlignment.End;
+                staff.HorizontalTextAlignment = TextAlignment.Start;
+                id.HorizontalTextAlignment = TextAlignment.Center;
+                date.HorizontalTextAlignment = TextAlignment.End;
 
                 Grid grid = new Grid
                 {
@@ -115,29 +115,29 @@ namespace MaintenanceLog.Views
             if (szIn != null)
             {
                 szServicesRows = App.mp.getReturnedRows(szIn);
-                ObservableCollection<IncidentDisplay> names = new ObservableCollection<IncidentDisplay>();
+                ObservableCollection<IncidentDisplay> incidents = new ObservableCollection<IncidentDisplay>();
                 DataTemplate cell = new DataTemplate(typeof(CustomCell));
 
                 if (szServicesRows != null)
                 {
                     for (int nCount = 0; nCount < szServicesRows.Length; nCount++)
                     {
-                        IncidentDisplay dstring = new IncidentDisplay();
-                        dstring.Staff = szServicesRows[nCount][0];
+                        IncidentDisplay incident = new IncidentDisplay();
+                        incident.Staff = szServicesRows[nCount][0];
 
                         try
                         {
-                            DateTime myDate = DateTime.Parse((szServicesRows[nCount][2]).ToString());
-                            dstring.Date = myDate.ToString("dd/MM/yyyy HH:mm");
+                            DateTime myDate = DateTime.Parse(szServicesRows[nCount][2]);
+                            incident.Date = myDate.ToString("dd/MM/yyyy HH:mm");
                         }
                         catch
                         {
-                            dstring.Date = "";
+                            incident.Date = "";
                         }
-                        dstring.ID = App.mp.Int32Parse(szServicesRows[nCount][1]);
-                        names.Add(dstring);
+                        incident.ID = App.mp.Int32Parse(szServicesRows[nCount][1]);
+                        incidents.Add(incident);
                     }
-                    cbServices.ItemsSource = names;
+                    cbServices.ItemsSource = incidents;
                     cbServices.ItemTemplate = cell;
                 }
             }
@@ -155,13 +155,13 @@ namespace MaintenanceLog.Views
         {
             if (cbServices.ItemsSource == null)
                 HandleReturn("");
-            ObservableCollection<IncidentDisplay> names = (ObservableCollection<IncidentDisplay>)cbServices.ItemsSource;
-            IncidentDisplay dstring = new IncidentDisplay();
-            dstring.Staff = name;
-            dstring.ID = ID;
-            dstring.Date = date;
-            names.Add(dstring);
-            cbServices.ItemsSource = names;
+            ObservableCollection<IncidentDisplay> incidents = (ObservableCollection<IncidentDisplay>)cbServices.ItemsSource;
+            IncidentDisplay incident = new IncidentDisplay();
+            incident.Staff = name;
+            incident.ID = ID;
+            incident.Date = date;
+            incidents.Add(incident);
+            cbServices.ItemsSource = incidents;
         }
     }
 }
