@@ -96,12 +96,12 @@ namespace MaintenanceLog
             tabs.Children.Add(new NavigationPage(new MaintenanceLog.Views.home())
             {
                 Title = "Home",
-                Icon = (FileImageSource)Device.OnPlatform("tab_feed.png", null, null)
+                Icon = Device.OnPlatform("tab_feed.png", null, null)
             });
             tabs.Children.Add(new NavigationPage(new AboutPage())
             {
                 Title = "About",
-                Icon = (FileImageSource)Device.OnPlatform("tab_about.png", null, null)
+                Icon = Device.OnPlatform("tab_about.png", null, null)
             });
 
             tabs.BarBackgroundColor = Color.FromHex(App.mp.m_szColour);
@@ -186,16 +186,16 @@ namespace MaintenanceLog
 
 			}
 
-			byte[] master3 = PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertStringToBinary(keysdata, System.Text.Encoding.UTF8);
+			byte[] master = PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertStringToBinary(keysdata, System.Text.Encoding.UTF8);
 
-			byte[] myiv3 = PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertStringToBinary("", System.Text.Encoding.UTF8);
+			byte[] myiv = PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertStringToBinary("", System.Text.Encoding.UTF8);
 
-			byte[] mybuffer3 = decryptDataBuffer(master3, decodedbytes, sa, master3.Length, myiv3);
+			byte[] mybuffer = decryptDataBuffer(master, decodedbytes, sa, master.Length, myiv);
 
-			if (mybuffer3 == null)
+			if (mybuffer == null)
 				return "";
 
-			return PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertBinaryToString(System.Text.Encoding.UTF8, mybuffer3);
+			return PCLCrypto.WinRTCrypto.CryptographicBuffer.ConvertBinaryToString(System.Text.Encoding.UTF8, mybuffer);
 		}
 
 		static private byte[] encryptDataBuffer(byte[] derivedKeyBuffer, byte[] bufferToEncrypt, PCLCrypto.SymmetricAlgorithm algNameString, int keysize, byte[] ivBuffer)
@@ -235,8 +235,7 @@ namespace MaintenanceLog
 
 				for (i = 0; i < Data.Length; i++)
 				{
-					uint t = Data[i];
-					byteArray[i] = (byte)t;
+					byteArray[i] = (byte)Data[i];
 				}
 
 				for (i = Data.Length; i < newlength; i++)
@@ -407,8 +406,7 @@ namespace MaintenanceLog
 
                 try
                 {
-                    Stream w = await request.GetRequestStreamAsync();
-                    dataStream1 = w;
+                    dataStream1 = await request.GetRequestStreamAsync();
 
                     // Write the data to the request stream.
                     if (byteArray.Length != 0)

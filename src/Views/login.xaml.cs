@@ -97,7 +97,7 @@ namespace MaintenanceLog.Views
             {
                 txtPassword = "";
             }
-            string p = (string)App.mp.Decrypt(dbPassword);
+            string p = App.mp.Decrypt(dbPassword);
             if ((txtPassword.Length > 8) && (txtPassword == p.TrimEnd('\0')))
             {
                 return (true);
@@ -178,10 +178,10 @@ namespace MaintenanceLog.Views
                     {
                         foreach (User ud in UserRows)
                         {
-                            if ((ud.Name.ToLower() == tbName.Text.ToLower()) && (checkPassword(tbPassword.Text, ud.Password.ToString())))
+                            if ((ud.Name.ToLower() == tbName.Text.ToLower()) && (checkPassword(tbPassword.Text, ud.Password)))
                             {
                                 App.mp.szLogID = ud.DID.ToString();
-                                App.mp.m_szLastUser = ud.Name.ToString();
+                                App.mp.m_szLastUser = ud.Name;
                                 Application.Current.Properties["User"] = ud.Name;
                                 tbPassword.Text = "";
                                 Waiter.start();
@@ -216,8 +216,6 @@ namespace MaintenanceLog.Views
         void GetData(XDocument xd)
         {
             List<string> szSelectArea = new List<string>();
-            List<string> szSelectJF = new List<string>();
-            List<string> szSelectUsers = new List<string>();
             Int32 totalRecords = 0;
 
             IEnumerable<XNode> R1 = xd.Descendants();
@@ -236,7 +234,6 @@ namespace MaintenanceLog.Views
                 }
             }
             UserRows = new User[i];
-            Int32[] Levels = new Int32[i];
             i = 0;
             foreach (XNode xn in Rows)
             {
@@ -313,11 +310,11 @@ namespace MaintenanceLog.Views
                                 {
                                     if (Int32Parse(ch[d]) == Int32Parse(sIn))
                                     {
-                                        foreach (XElement xe1 in ((XElement)xe).Elements())
+                                        foreach (XElement xe1 in xe.Elements())
                                         {
                                             if (xe1.Name == "AREA")
                                             {
-                                                foreach (XElement xe2 in ((XElement)xe1).Elements())
+                                                foreach (XElement xe2 in xe1.Elements())
                                                 {
                                                     if (xe2.Name == "PERMISSION")
                                                     {
@@ -338,7 +335,7 @@ namespace MaintenanceLog.Views
                                                         bool bFound = false;
                                                         for (Int32 e = 0; e < UserRows[j].Area.Count; e++)
                                                         {
-                                                            Permission2 p2 = (Permission2)UserRows[j].Area[e];
+                                                            Permission2 p2 = UserRows[j].Area[e];
                                                             if (p2.Name == szName)
                                                             {
                                                                 bFound = true;
@@ -358,11 +355,11 @@ namespace MaintenanceLog.Views
                                                                 p2.State = false;
                                                             }
 
-                                                            foreach (XElement xe3 in ((XElement)xe2).Descendants())
+                                                            foreach (XElement xe3 in xe2.Descendants())
                                                             {
                                                                 if (xe3.Name == "JOBFUNCTION")
                                                                 {
-                                                                    foreach (XElement xe4 in ((XElement)xe3).Descendants())
+                                                                    foreach (XElement xe4 in xe3.Descendants())
                                                                     {
                                                                         if (xe4.Name == "PERMISSION")
                                                                         {
@@ -388,7 +385,7 @@ namespace MaintenanceLog.Views
                                                                             bFound = false;
                                                                             for (Int32 g = 0; g < p2.JF.Count; g++)
                                                                             {
-                                                                                Permission3 jf = (Permission3)p2.JF[g];
+                                                                                Permission3 jf = p2.JF[g];
                                                                                 if (jf.Name == szName1)
                                                                                 {
                                                                                     bFound = true;
@@ -412,7 +409,7 @@ namespace MaintenanceLog.Views
                                             }
                                             if (xe1.Name == "JOBFUNCTION")
                                             {
-                                                foreach (XElement xe2 in ((XElement)xe1).Descendants())
+                                                foreach (XElement xe2 in xe1.Descendants())
                                                 {
                                                     if (xe2.Name == "PERMISSION")
                                                     {
@@ -438,7 +435,7 @@ namespace MaintenanceLog.Views
                                                         bool bFound = false;
                                                         for (Int32 e = 0; e < UserRows[j].JF.Count; e++)
                                                         {
-                                                            Permission3 jf = (Permission3)UserRows[j].JF[e];
+                                                            Permission3 jf = UserRows[j].JF[e];
                                                             if (jf.Name == szName)
                                                             {
                                                                 bFound = true;
@@ -458,7 +455,7 @@ namespace MaintenanceLog.Views
                                             }
                                             if (xe1.Name == "PDA")
                                             {
-                                                foreach (XElement xe2 in ((XElement)xe1).Descendants())
+                                                foreach (XElement xe2 in xe1.Descendants())
                                                 {
                                                     if (xe2.Name == "PERMISSION")
                                                     {
