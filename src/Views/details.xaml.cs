@@ -56,9 +56,9 @@ namespace MaintenanceLog.Views
                 DateOccurred.IsEnabled = true;
                 TimeOccurred.IsEnabled = true;
                 DateTime systemDateTimeNow = DateTime.Now;
-                DateOccurred.Date = (systemDateTimeNow);
+                DateOccurred.Date = systemDateTimeNow;
                 TimeSpan time = systemDateTimeNow - systemDateTimeNow.Date;
-                TimeOccurred.Time = (time);
+                TimeOccurred.Time = time;
                 cbServiceName.IsEnabled = false;
                 cbReportingStaff.IsEnabled = false;
                 cbLocation.IsEnabled = true;
@@ -132,9 +132,9 @@ namespace MaintenanceLog.Views
                 {
                     szDetails = App.mp.getReturnedRows(szIn);
                     DateTime dDate = DateTime.Parse(szDetails[0][2]);
-                    DateOccurred.Date = (dDate);
+                    DateOccurred.Date = dDate;
                     TimeSpan time = dDate - dDate.Date;
-                    TimeOccurred.Time = (time);
+                    TimeOccurred.Time = time;
                     tbDescription.Text = szDetails[0][5];
                 }
             }
@@ -337,8 +337,7 @@ namespace MaintenanceLog.Views
                     szResult += szCols[i] + ":::" + szVals[i] + ";;;";
                 }
 
-                string sz;
-                sz = "";
+                string sz = "";
 
                 sz += "AddMaintenanceEx?" + "szSQL=" + App.Encrypt(szResult);
 
@@ -384,8 +383,7 @@ namespace MaintenanceLog.Views
 
         public string MaintenanceEmail(string szComment)
         {
-            string szReply = "";
-            szReply = szComment;
+            string szReply = szComment;
             szReply += "<table>";
 
 

@@ -24,7 +24,6 @@ namespace MaintenanceLog.Views
             NavigationPage.SetHasBackButton(this, false);
             m_bLogOut = false;
 
-            Waiter waiter = new Waiter();
             Task.Factory.StartNew(Waiter.run);
         }
 
