@@ -1,30 +1,36 @@
+using System;
+using System.IO;
+using System.Net;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
 namespace MaintenanceLog.Views
 {
-	[global::Xamarin.Forms.Xaml.XamlCompilationAttribute(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
-	public partial class import : global::Xamarin.Forms.ContentPage
+	[XamlCompilation(XamlCompilationOptions.Compile)]
+	public partial class import : ContentPage
 	{
 		
 		public import ()
 		{
 			this.InitializeComponent ();
-			global::Xamarin.Forms.NavigationPage.SetHasNavigationBar(this, false);
-			global::Xamarin.Forms.NavigationPage.SetHasBackButton(this, false);
+			NavigationPage.SetHasNavigationBar(this, false);
+			NavigationPage.SetHasBackButton(this, false);
 			this.BrandPage();
 		}
 		
 		public void BrandPage()
 		{
 			this.lblCompany.Text = App.mp.m_szName;
-			this.btnSave.BackgroundColor = Xamarin.Forms.Color.FromHex(App.mp.m_szColour);
-			this.btnCancel.BackgroundColor = Xamarin.Forms.Color.FromHex(App.mp.m_szColour);
+			this.btnSave.BackgroundColor = Color.FromHex(App.mp.m_szColour);
+			this.btnCancel.BackgroundColor = Color.FromHex(App.mp.m_szColour);
 		}
 		
-		private void Save_Tapped (object sender, System.EventArgs e)
+		private void Save_Tapped (object sender, EventArgs e)
 		{
 			this.CallServerFunctionRetry(this.tbID.Text);
 		}
 		
-		private void Cancel_Tapped (object sender, System.EventArgs e)
+		private void Cancel_Tapped (object sender, EventArgs e)
 		{
 			this.Navigation.PopAsync();
 		}
@@ -38,9 +44,8 @@ namespace MaintenanceLog.Views
 		public bool HandleReturn(string szIn)
 		{
 			if (szIn != null) {
-				string[][] aaszReturned = App.mp.getReturnedRows((szIn + ";;;"));
-				if (((aaszReturned.Length != 0) 
-							&& (szIn != ""))) {
+				string[][] aaszReturned = App.mp.getReturnedRows(szIn + ";;;");
+				if (aaszReturned.Length != 0 && szIn != "") {
 					this.ForceSettings(aaszReturned[0][0], aaszReturned[0][1], aaszReturned[0][2], aaszReturned[0][3], aaszReturned[0][4], aaszReturned[0][5], aaszReturned[0][6]);
 					this.DisplayAlert("Customer ID", "Customer settings imported successfully", "Close");
 				}
@@ -59,50 +64,50 @@ namespace MaintenanceLog.Views
 			App.mp.m_szServer = szIP;
 			App.mp.m_nProject = App.mp.Int32Parse(szProject);
 			App.mp.m_nTimeOut = App.mp.Int32Parse(szTimeout);
-			global::Xamarin.Forms.Application.Current.Properties["IPAddress"] = App.mp.m_szServer;
-			global::Xamarin.Forms.Application.Current.Properties["Project"] = szProject;
-			global::Xamarin.Forms.Application.Current.Properties["TimeOut"] = szTimeout;
-			if ((szName == "")) {
+			Application.Current.Properties["IPAddress"] = App.mp.m_szServer;
+			Application.Current.Properties["Project"] = szProject;
+			Application.Current.Properties["TimeOut"] = szTimeout;
+			if (szName == "") {
 				szName = "sytaVan Ltd";
 			}
 			
 			App.mp.m_szName = szName;
-			global::Xamarin.Forms.Application.Current.Properties["Name"] = szName;
-			if ((szColour == "")) {
+			Application.Current.Properties["Name"] = szName;
+			if (szColour == "") {
 				szColour = "#930909";
 			}
 			
 			App.mp.m_szColour = szColour;
-			global::Xamarin.Forms.Application.Current.Properties["Colour"] = szColour;
+			Application.Current.Properties["Colour"] = szColour;
 			App.mp.m_szImage = szImage;
-			global::Xamarin.Forms.Application.Current.Properties["Image"] = szImage;
+			Application.Current.Properties["Image"] = szImage;
 			home.ip.BrandPage();
 			AboutPage.ap.BrandPage();
-			((Xamarin.Forms.TabbedPage)(global::Xamarin.Forms.Application.Current.MainPage)).BarBackgroundColor = Xamarin.Forms.Color.FromHex(App.mp.m_szColour);
+			((TabbedPage)Application.Current.MainPage).BarBackgroundColor = Color.FromHex(App.mp.m_szColour);
 		}
 		
 		public async void CallServerFunctionRetry(string szCode)
 		{
-			System.Net.WebResponse response = null;
-			System.IO.Stream dataStream = null;
-			System.IO.StreamReader reader = null;
+			WebResponse response = null;
+			Stream dataStream = null;
+			StreamReader reader = null;
 			try {
 				string szReference = "http://registration.example/RegistrationService/Customer.asmx/GetTabletSetupEx?ID=" + szCode;
 				int nIndex = szReference.IndexOf('?');
 				string szURL = szReference;
 				string szQuery = "";
-				if ((nIndex != -1)) {
+				if (nIndex != -1) {
 					szURL = szReference.Substring(0, nIndex);
-					szQuery = szReference.Substring((nIndex + 1), (szReference.Length - (nIndex + 1)));
+					szQuery = szReference.Substring(nIndex + 1, szReference.Length - (nIndex + 1));
 				}
 				
-				System.Net.WebRequest request = System.Net.WebRequest.Create(szURL);
+				WebRequest request = WebRequest.Create(szURL);
 				request.ContentType = "application/x-www-form-urlencoded";
 				request.Method = "POST";
 				byte[] bytes = App.mp.StringToAscii(szQuery);
 				try {
-					using (System.IO.Stream os = await request.GetRequestStreamAsync()) {
-						if ((bytes.Length != 0)) {
+					using (Stream os = await request.GetRequestStreamAsync()) {
+						if (bytes.Length != 0) {
 							os.Write(bytes, 0, bytes.Length);
 						}
 						
@@ -110,33 +115,33 @@ namespace MaintenanceLog.Views
 					
 					
 				}
-				catch (System.Net.WebException) {
+				catch (WebException) {
 					this.HandleFail();
 					return;
 				}
 				
 				response = await request.GetResponseAsync();
 				dataStream = response.GetResponseStream();
-				reader = new System.IO.StreamReader(dataStream);
+				reader = new StreamReader(dataStream);
 				string szServerResponse = reader.ReadToEnd();
-				string szXMLString = "";
+				string szData = "";
 				int nStartIndex = szServerResponse.IndexOf(";;;", 0);
-				if ((nStartIndex != -1)) {
-					int nEndIndex = szServerResponse.IndexOf(";;;", (nStartIndex + 3));
-					if ((nEndIndex != -1)) {
-						szXMLString = szServerResponse.Substring((nStartIndex + 3), (nEndIndex - (nStartIndex + 3)));
+				if (nStartIndex != -1) {
+					int nEndIndex = szServerResponse.IndexOf(";;;", nStartIndex + 3);
+					if (nEndIndex != -1) {
+						szData = szServerResponse.Substring(nStartIndex + 3, nEndIndex - (nStartIndex + 3));
 					}
 					else {
-						this.HandleReturn(szXMLString);
-						if ((dataStream != null)) {
+						this.HandleReturn(szData);
+						if (dataStream != null) {
 							dataStream.Dispose();
 						}
 						
-						if ((reader != null)) {
+						if (reader != null) {
 							reader.Dispose();
 						}
 						
-						if ((response != null)) {
+						if (response != null) {
 							response.Dispose();
 						}
 						
@@ -145,15 +150,15 @@ namespace MaintenanceLog.Views
 					
 				}
 				else {
-					if ((dataStream != null)) {
+					if (dataStream != null) {
 						dataStream.Dispose();
 					}
 					
-					if ((reader != null)) {
+					if (reader != null) {
 						reader.Dispose();
 					}
 					
-					if ((response != null)) {
+					if (response != null) {
 						response.Dispose();
 					}
 					
@@ -161,30 +166,30 @@ namespace MaintenanceLog.Views
 					return;
 				}
 				
-				this.HandleReturn(szXMLString);
-				if ((dataStream != null)) {
+				this.HandleReturn(szData);
+				if (dataStream != null) {
 					dataStream.Dispose();
 				}
 				
-				if ((reader != null)) {
+				if (reader != null) {
 					reader.Dispose();
 				}
 				
-				if ((response != null)) {
+				if (response != null) {
 					response.Dispose();
 				}
 				
 			}
-			catch (System.Exception) {
-				if ((dataStream != null)) {
+			catch (Exception) {
+				if (dataStream != null) {
 					dataStream.Dispose();
 				}
 				
-				if ((reader != null)) {
+				if (reader != null) {
 					reader.Dispose();
 				}
 				
-				if ((response != null)) {
+				if (response != null) {
 					response.Dispose();
 				}
 				
